@@ -310,6 +310,7 @@ namespace Jx2UpdaterPatcher
         private void KillProcessesInFolder(string folder)
         {
             string[] targetProcesses = { "AutoUpdate", "game", "so2game" };
+            string folderPrefix = folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             foreach (string pName in targetProcesses)
             {
                 try
@@ -322,9 +323,9 @@ namespace Jx2UpdaterPatcher
                             // MainModule can throw for processes the caller may not inspect. The
                             // inner catch skips such a process and moves on to the next one.
                             string filePath = p.MainModule.FileName;
-                            // This is a plain prefix test on the path text, so a sibling folder
-                            // whose name starts with the same characters also matches.
-                            if (filePath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                            // Only files inside the folder match, not a sibling folder whose
+                            // name starts with the same characters.
+                            if (filePath.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                             {
                                 p.Kill();
                                 // The process gets up to 2 seconds to exit so that its executable
@@ -410,10 +411,9 @@ namespace Jx2UpdaterPatcher
                         if (addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         {
                             string ip = addr.ToString();
-                            // A resolved IPv4 address is returned only when it is not loopback and
-                            // equals the fixed address. In every other case, including DNS
-                            // failure, the method falls through to the same fixed literal.
-                            if (!string.IsNullOrEmpty(ip) && !ip.StartsWith("127.") && ip == "203.0.113.10")
+                            // The first resolved IPv4 address that is not loopback is returned.
+                            // Otherwise, including DNS failure, the fixed address is the fallback.
+                            if (!string.IsNullOrEmpty(ip) && !ip.StartsWith("127."))
                             {
                                 return ip;
                             }
