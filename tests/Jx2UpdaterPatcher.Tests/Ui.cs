@@ -36,8 +36,8 @@ namespace Jx2UpdaterPatcher.Tests
             return form;
         }
 
-        // Pumps messages until done() holds, for at most 30 seconds. A message box would wait for a click: one that opens
-        // is closed at once, and the test fails.
+        // Pumps messages until done() holds, for at most 30 seconds. A message box would wait for
+        // a click: one that opens is closed at once, and the test fails.
         public static void PumpUntil(Func<bool> done)
         {
             string boxSeen = null;

@@ -33,9 +33,8 @@ namespace Jx2UpdaterPatcher.Tests
         [Fact]
         public void UpdateDeploysAutoUpdateWritesConfigPatchesServerListsAndCloses()
         {
-            string dir = Ui.NewFolder("game.exe");
+            string dir = Ui.NewFolder("game.exe", "data/settings/server_list.ini");
             string ini = Path.Combine(dir, "data", "settings", "server_list.ini");
-            Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "[Server]\r\n0_Address=198.51.100.7\r\nBackup=203.0.113.20\r\nOld=203.0.113.30\r\n");
             byte[] pak = new byte[] { 1, 2, 3 }.Concat(Encoding.ASCII.GetBytes("203.0.113.20")).Concat(new byte[] { 0, 9, 8, 7 }).ToArray();
             string pakPath = Path.Combine(dir, "data", "serverlist.pak");
