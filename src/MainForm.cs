@@ -141,24 +141,31 @@ namespace Jx2UpdaterPatcher
                 string found = DetectGameDirectory();
                 
                 // Detection runs on a pool thread, so the result is handed back to the UI thread
-                // through Invoke before any control is changed.
-                this.Invoke((MethodInvoker)delegate
+                // through Invoke before any control is changed, unless the window is closed by then.
+                try
                 {
-                    progressBar.Style = ProgressBarStyle.Continuous;
-                    progressBar.Value = 0;
-                    if (!string.IsNullOrEmpty(found))
+                    this.Invoke((MethodInvoker)delegate
                     {
-                        txtPath.Text = found;
-                        lblStatus.ForeColor = Color.DarkGreen;
-                        lblStatus.Text = "✔ Đã tìm thấy thư mục game hợp lệ!\nBấm 'CẬP NHẬT NGAY' để tiến hành đồng bộ.";
-                        btnUpdate.Enabled = true;
-                    }
-                    else
-                    {
-                        lblStatus.ForeColor = Color.DarkRed;
-                        lblStatus.Text = "Chưa tự động nhận diện được thư mục game.\nVui lòng bấm nút 'Duyệt...' để chọn thư mục chứa Võ Lâm 2 của bạn.";
-                    }
-                });
+                        progressBar.Style = ProgressBarStyle.Continuous;
+                        progressBar.Value = 0;
+                        if (!string.IsNullOrEmpty(found))
+                        {
+                            txtPath.Text = found;
+                            lblStatus.ForeColor = Color.DarkGreen;
+                            lblStatus.Text = "✔ Đã tìm thấy thư mục game hợp lệ!\nBấm 'CẬP NHẬT NGAY' để tiến hành đồng bộ.";
+                            btnUpdate.Enabled = true;
+                        }
+                        else
+                        {
+                            lblStatus.ForeColor = Color.DarkRed;
+                            lblStatus.Text = "Chưa tự động nhận diện được thư mục game.\nVui lòng bấm nút 'Duyệt...' để chọn thư mục chứa Võ Lâm 2 của bạn.";
+                        }
+                    });
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window was closed meanwhile (ObjectDisposedException is one of these).
+                }
             });
         }
 
@@ -292,17 +299,24 @@ namespace Jx2UpdaterPatcher
                 }
                 catch (Exception ex)
                 {
-                    this.Invoke((MethodInvoker)delegate
+                    try
                     {
-                        progressBar.Value = 0;
-                        lblStatus.ForeColor = Color.DarkRed;
-                        lblStatus.Text = "Lỗi cập nhật: " + ex.Message;
-                        btnUpdate.Enabled = true;
-                        btnBrowse.Enabled = true;
-                        txtPath.Enabled = true;
+                        this.Invoke((MethodInvoker)delegate
+                        {
+                            progressBar.Value = 0;
+                            lblStatus.ForeColor = Color.DarkRed;
+                            lblStatus.Text = "Lỗi cập nhật: " + ex.Message;
+                            btnUpdate.Enabled = true;
+                            btnBrowse.Enabled = true;
+                            txtPath.Enabled = true;
 
-                        MessageBox.Show(this, "Không thể cập nhật: " + ex.Message + "\n\nVui lòng thử chạy công cụ bằng quyền 'Run as administrator' hoặc đóng các phần mềm diệt virus.", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    });
+                            MessageBox.Show(this, "Không thể cập nhật: " + ex.Message + "\n\nVui lòng thử chạy công cụ bằng quyền 'Run as administrator' hoặc đóng các phần mềm diệt virus.", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        });
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The window was closed during the update, so there is no one to tell.
+                    }
                 }
             });
         }
@@ -435,8 +449,8 @@ namespace Jx2UpdaterPatcher
 
         private void PatchDirectPaksAndIni(string targetDir)
         {
-            // Every failure while patching is swallowed. A missing or locked list file never
-            // aborts the update, and no error reaches the user from this step.
+            // A missing list file is skipped. Any other failure, such as a locked or read-only
+            // file, reaches the user as an update error instead of the success message.
             try
             {
                 string realIp = ResolveTargetServerIp();
@@ -537,7 +551,10 @@ namespace Jx2UpdaterPatcher
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new IOException("Không thể cập nhật IP máy chủ: " + ex.Message, ex);
+            }
         }
 
         private string DetectGameDirectory()

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -71,6 +72,32 @@ namespace Jx2UpdaterPatcher.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void ClosingTheWindowWhileWorkRunsLeavesNoCrash()
+        {
+            // The test host ignores exceptions on pool threads, so the window is driven from a
+            // plain Mono process, which such an exception ends with exit code 255.
+            string dir = Ui.NewFolder();
+            string script = dir + ".csx";
+            File.WriteAllText(script, string.Join("\n",
+                "LoadAssembly(\"System.Windows.Forms\");",
+                "var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;",
+                "var t = System.Reflection.Assembly.LoadFrom(@\"" + typeof(MainForm).Assembly.Location + "\").GetType(\"Jx2UpdaterPatcher.MainForm\");",
+                "var form = (System.Windows.Forms.Form)Activator.CreateInstance(t);",
+                "form.Show();",
+                "form.Close();",
+                // The search on opening and an update both end after the window is closed.
+                "t.GetMethod(\"MainForm_Load\", flags).Invoke(form, new object[] { form, EventArgs.Empty });",
+                "((System.Windows.Forms.TextBox)t.GetField(\"txtPath\", flags).GetValue(form)).Text = @\"" + dir + "\";",
+                "t.GetMethod(\"BtnUpdate_Click\", flags).Invoke(form, new object[] { form, EventArgs.Empty });",
+                "System.Threading.Thread.Sleep(3000);"));
+            Process tool = Process.Start(new ProcessStartInfo("csharp", script) { UseShellExecute = false });
+            Assert.True(tool.WaitForExit(30000));
+            Assert.Equal(0, tool.ExitCode);
+            File.Delete(script);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
