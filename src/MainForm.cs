@@ -490,8 +490,7 @@ namespace Jx2UpdaterPatcher
                 // The address is padded with spaces to a fixed 13-character field for the .pak
                 // files. PadRight never truncates, so an address longer than 13 characters is not
                 // shortened here.
-                string searchStr = realIp.PadRight(13, ' ');
-                byte[] searchBytes = System.Text.Encoding.ASCII.GetBytes(searchStr);
+                byte[] newIpBytes = System.Text.Encoding.ASCII.GetBytes(realIp.PadRight(13, ' '));
 
                 byte[][] oldIps = {
                     System.Text.Encoding.ASCII.GetBytes("203.0.113.20"),
@@ -536,7 +535,7 @@ namespace Jx2UpdaterPatcher
                                     if (match)
                                     {
                                         fs.Seek(i, SeekOrigin.Begin);
-                                        fs.Write(searchBytes, 0, 13);
+                                        fs.Write(newIpBytes, 0, 13);
                                         changed = true;
                                         // Zeroing the matched bytes in the in-memory copy stops
                                         // the same offset from matching again when the next old
