@@ -630,8 +630,8 @@ namespace Jx2UpdaterPatcher
                                     string target = sc.TargetPath;
                                     if (!string.IsNullOrEmpty(target))
                                     {
-                                        string dir2 = Path.GetDirectoryName(target);
-                                        if (IsValidGameFolder(dir2)) return dir2;
+                                        string targetDir = Path.GetDirectoryName(target);
+                                        if (IsValidGameFolder(targetDir)) return targetDir;
                                     }
                                 }
                             }
